@@ -1,0 +1,15 @@
+namespace SolneNix.Core.Sync;
+
+public enum SyncPhase
+{
+    Idle,
+    Syncing,
+    Paused,
+    Offline,
+    ServerPaused,
+    SignedOut,
+    /// <summary>
+    /// Distinct from Offline and SignedOut.
+    /// </summary>
+    FolderMissing,
+}
