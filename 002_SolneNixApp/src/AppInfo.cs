@@ -42,5 +42,6 @@ internal static class AppInfo
     public static string QuitEventName => @"Local\MelvaFen.SolneNix.Quit";
 
     public const string WebDrive = "https://galrodex.com/app/drive";
-    public const string Server = "https://galrodex.com";
+    // SOLNENIX_SERVER points the app at another server (the drive service stand-in on 127.0.0.1).
+    public static string Server => Environment.GetEnvironmentVariable("SOLNENIX_SERVER") ?? "https://galrodex.com";
 }

@@ -13,12 +13,12 @@ internal static class Installer
     private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\SolneNix";
 
     public static bool IsRunningInstalled =>
-        string.Equals(Path.GetFullPath(Environment.ProcessPath ?? ""), Path.GetFullPath(AppInfo.InstalledExe), StringComparison.OrdinalIgnoreCase);
+        string.Equals(Path.GetFullPath(Application.ExecutablePath ?? ""), Path.GetFullPath(AppInfo.InstalledExe), StringComparison.OrdinalIgnoreCase);
 
     // Copy this exe into the program folder and hand over to it.
     public static bool InstallAndStart(ILog log)
     {
-        var self = Environment.ProcessPath ?? throw new InvalidOperationException("no exe path");
+        var self = Application.ExecutablePath ?? throw new InvalidOperationException("no exe path");
         Directory.CreateDirectory(AppInfo.InstallDir);
         // A running installed copy is stopped first so its exe can be overwritten.
         AskRunningCopyToQuit(log);
@@ -119,7 +119,7 @@ internal static class Installer
             if (!Directory.Exists(dir)) return;
             // The running exe can't delete itself, so it is skipped. The folder delete then fails
             // quietly while that exe remains.
-            var self = Path.GetFullPath(Environment.ProcessPath ?? "");
+            var self = Path.GetFullPath(Application.ExecutablePath ?? "");
             foreach (var f in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories))
             {
                 if (string.Equals(Path.GetFullPath(f), self, StringComparison.OrdinalIgnoreCase)) continue;

@@ -92,7 +92,7 @@ sealed class StatusForm : Form
         // default and show the status message, which the check just below applies again.
         _head.Text = paused ? "Paused" : s.Phase switch
         {
-            SyncPhase.Running => "Syncing...",
+            SyncPhase.Syncing => "Syncing...",
             SyncPhase.Idle => s.ErrorCount > 0
                 ? "Synced, with problems"
                 : s.Pending > 0 ? "Synced, some items waiting" : "Up to date",

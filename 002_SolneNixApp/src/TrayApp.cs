@@ -45,21 +45,20 @@ internal sealed class TrayApp : ApplicationContext
         _ui = new Control();
         _ui.CreateControl();
 
-        _http = new HttpClient(new SocketsHttpHandler
+        _http = new HttpClient(new HttpClientHandler
         {
-            PooledConnectionLifetime = TimeSpan.FromMinutes(5),
-            AutomaticDecompression = System.Net.DecompressionMethods.All
+            AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate
         })
         { Timeout = TimeSpan.FromSeconds(100) };
-        _storage = new HttpClient(new SocketsHttpHandler { PooledConnectionLifetime = TimeSpan.FromMinutes(5) })
+        _storage = new HttpClient(new HttpClientHandler())
         { Timeout = TimeSpan.FromMinutes(30) };
-        _api = new DriveApiClient("https://drive.example", _http, _storage, () => TokenStore.Token, AppInfo.Version, log);
+        _api = new DriveApiClient(AppInfo.Server, _http, _storage, () => TokenStore.Token, AppInfo.Version, log);
 
         var menu = new ContextMenuStrip();
         _user = new ToolStripMenuItem("Not signed in") { Enabled = false };
         _openDrive = new ToolStripMenuItem("Open Drive", null, (_, _) => OpenDrive())
         { Font = new Font(menu.Font, FontStyle.Bold) };
-        var openWeb = new ToolStripMenuItem("Open in browser", null, (_, _) => Open("https://drive.example/app/drive"));
+        var openWeb = new ToolStripMenuItem("Open in browser", null, (_, _) => Open(AppInfo.WebDrive));
         _syncNow = new ToolStripMenuItem("Sync now", null, (_, _) => _service?.SyncNow());
         _pause = new ToolStripMenuItem("Pause syncing", null, (_, _) => TogglePause());
         var status = new ToolStripMenuItem("Status...", null, (_, _) => ShowStatus());
@@ -172,21 +171,21 @@ internal sealed class TrayApp : ApplicationContext
         _lastStatus = s;
         var paused = _service?.Paused ?? false;
 
-        // Pause wins over any phase; the green icon needs both Ready and no errors, and everything
+        // Pause wins over any phase; the green icon needs both Idle and no errors, and everything
         // else shows the error icon.
         _tray.Icon = paused || s.Phase == SyncPhase.Paused ? Icons.Paused
             : s.Phase == SyncPhase.Syncing ? Icons.Sync
-            : s.Phase == SyncPhase.Ready && s.ErrorCount == 0 ? Icons.Ok
+            : s.Phase == SyncPhase.Idle && s.ErrorCount == 0 ? Icons.Ok
             : Icons.Error;
 
         var line = paused ? "Paused" : s.Phase switch
         {
             SyncPhase.Syncing => "Syncing",
-            SyncPhase.Ready => s.ErrorCount > 0 ? $"{s.ErrorCount} problem(s)" : s.Pending > 0 ? $"{s.Pending} waiting" : "Up to date",
+            SyncPhase.Idle => s.ErrorCount > 0 ? $"{s.ErrorCount} problem(s)" : s.Pending > 0 ? $"{s.Pending} waiting" : "Up to date",
             SyncPhase.SignedOut => "Signed out",
             SyncPhase.Offline => "Can't reach Drive",
-            SyncPhase.Disabled => "Turned off by your company",
-            SyncPhase.RootMissing => "Folder missing",
+            SyncPhase.ServerPaused => "Turned off by your company",
+            SyncPhase.FolderMissing => "Folder missing",
             _ => s.Message
         };
         SetTip("SolneNix - " + line);
@@ -199,9 +198,9 @@ internal sealed class TrayApp : ApplicationContext
             var first = s.Errors.First(x => !x.IsNotice);
             Balloon("Some items didn't sync", Path.GetFileName(first.Path) + ": " + first.Message, ToolTipIcon.Warning);
         }
-        // Shown only when the phase changes into Disabled or RootMissing, not on every status
+        // Shown only when the phase changes into ServerPaused or FolderMissing, not on every status
         // update that repeats it.
-        if (s.Phase is SyncPhase.Disabled or SyncPhase.RootMissing && was != s.Phase)
+        if (s.Phase is SyncPhase.ServerPaused or SyncPhase.FolderMissing && was != s.Phase)
             Balloon("SolneNix", s.Message, ToolTipIcon.Warning);
         // Stored on every update, so a falling count lets the next rise warn again.
         _lastErrorCount = s.ErrorCount;
@@ -387,7 +386,7 @@ internal sealed class TrayApp : ApplicationContext
         }
         // With no service and no earlier status, a placeholder status is built from whether a
         // token exists.
-        var s = _service?.Status ?? _lastStatus ?? new SyncStatus(TokenStore.Token == null ? SyncPhase.SignedOut : SyncPhase.Ready, "");
+        var s = _service?.Status ?? _lastStatus ?? new SyncStatus(TokenStore.Token == null ? SyncPhase.SignedOut : SyncPhase.Idle, "");
         _statusForm.Render(s, TokenStore.Token != null ? _settings.User : null, _letter, _service?.Paused ?? false);
         _statusForm.Show();
         _statusForm.Activate();

@@ -75,7 +75,7 @@ public sealed class DriveApiClient : IDriveApi
             // null name leaves the name unchanged.
             if (parent.ParentId == null) body["space"] = parent.Space ?? "me";
         }
-        return await SendAsync<ItemView>(HttpMethod.Patch,
+        return await SendAsync<ItemView>(new HttpMethod("PATCH"),
             "/drive/items/" + Uri.EscapeDataString(id), body, true, ct, retry: true);
     }
 
@@ -197,7 +197,7 @@ public sealed class DriveApiClient : IDriveApi
             using var res = await _storage.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
             if (!res.IsSuccessStatusCode)
                 throw new ApiException((int)res.StatusCode, "storage_download_failed");
-            await using var src = await res.Content.ReadAsStreamAsync(ct);
+            using var src = await res.Content.ReadAsStreamAsync(ct);
             // Copies in 64 KiB buffers.
             await src.CopyToAsync(dest, 64 * 1024, ct);
         }

@@ -12,4 +12,8 @@ public enum SyncPhase
     /// Distinct from Offline and SignedOut.
     /// </summary>
     FolderMissing,
+    /// <summary>
+    /// Any other failure of a pass; the status message says what.
+    /// </summary>
+    Error,
 }

@@ -1,0 +1,7 @@
+namespace SolneNix.Core.Util;
+
+/// The computer's own clock.
+public sealed class SystemClock : IClock
+{
+    public DateTime UtcNow => DateTime.UtcNow;
+}
