@@ -127,8 +127,9 @@ public sealed class SyncEngine
         if (known != null && known.Path != rel && Move(known.Path, rel)) Repath(known.Path, rel);
         if (e.IsFolder)
         {
-            Directory.CreateDirectory(Full(known?.Path ?? rel));
-            State.Items[e.Id] = known ?? new SyncItem { Id = e.Id, Path = rel, IsFolder = true };
+            if (known != null) return;
+            Directory.CreateDirectory(Full(rel));
+            State.Items[e.Id] = new SyncItem { Id = e.Id, Path = rel, IsFolder = true };
             return;
         }
         // Virtual items have no content to download.
@@ -234,9 +235,10 @@ public sealed class SyncEngine
 
     private bool SameFiles(string was, string now)
     {
-        var before = State.Items.Values.Where(i => !i.IsFolder && Under(i.Path, was)).Select(i => i.Path.Substring(was.Length));
-        var after = _local.Where(l => l.Value is FileInfo && Under(l.Key, now)).Select(l => l.Key.Substring(now.Length));
-        return new HashSet<string>(before, Names).SetEquals(after);
+        // Files moved in at the same time don't count against it; an empty folder matches an empty one.
+        var before = State.Items.Values.Where(i => !i.IsFolder && Under(i.Path, was)).Select(i => i.Path.Substring(was.Length)).ToList();
+        var after = new HashSet<string>(_local.Where(l => l.Value is FileInfo && Under(l.Key, now)).Select(l => l.Key.Substring(now.Length)), Names);
+        return before.Count > 0 ? after.IsSupersetOf(before) : after.Count == 0;
     }
 
     /// <summary>Where a new item at rel goes on the Drive; null while its folder isn't on the Drive yet.</summary>
