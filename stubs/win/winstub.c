@@ -86,6 +86,13 @@ uint32_t QueryDosDeviceW(const wchar16 *name, wchar16 *buf, uint32_t max)
     return (uint32_t)(n / 2 + 2);
 }
 
+static void mkdirs(char *path)
+{
+    for (char *p = path + 1; *p; p++)
+        if (*p == '/') { *p = 0; mkdir(path, 0700); *p = '/'; }
+    mkdir(path, 0700);
+}
+
 /* Moves one path into ~/.local/share/Trash, with its .trashinfo; 0 on success. */
 static int trash(const char *path)
 {
@@ -94,9 +101,9 @@ static int trash(const char *path)
     snprintf(base, sizeof base, "%s", slash ? slash + 1 : path);
     snprintf(dir, sizeof dir, "%s/.local/share/Trash", getenv("HOME") ? getenv("HOME") : "/tmp");
     snprintf(dest, sizeof dest, "%s/files", dir);
-    mkdir(dir, 0700); mkdir(dest, 0700);
+    mkdirs(dest);
     snprintf(info, sizeof info, "%s/info", dir);
-    mkdir(info, 0700);
+    mkdirs(info);
     struct stat st;
     for (int i = 1; ; i++) {
         if (i == 1) snprintf(dest, sizeof dest, "%s/files/%s", dir, base);
