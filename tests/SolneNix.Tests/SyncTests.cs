@@ -169,6 +169,20 @@ public sealed class SyncTests : IDisposable
     }
 
     [Fact]
+    public async Task A_reset_cursor_starts_a_full_listing_and_what_it_lacks_goes_up_again()
+    {
+        _pc1.Write("a.txt", "a");
+        await _pc1.SyncAsync();
+        _pc1.Write("old.txt", "old");
+        var f = new FileInfo(_pc1["old.txt"]);
+        _pc1.Engine.State.Items["gone"] = new SyncItem { Id = "gone", Path = "old.txt", Size = f.Length, LocalWrite = f.LastWriteTimeUtc.Ticks };
+        _pc1.Engine.State.Cursor = "C999";
+        await _pc1.SyncAsync();
+        Assert.False(_pc1.Engine.State.Items.ContainsKey("gone"));
+        Assert.Equal(new[] { "a.txt", "old.txt" }, (await Drive.ListAsync(_api)).Select(i => i.Name).OrderBy(n => n));
+    }
+
+    [Fact]
     public async Task A_missing_folder_gives_FolderMissing_and_trashes_nothing()
     {
         _pc1.Write("a.txt", "a");
