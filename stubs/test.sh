@@ -10,8 +10,9 @@ tmp=$(mktemp -d)
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null; rm -rf "$tmp"' EXIT
 if [ -z "${DISPLAY:-}" ]; then
-  Xvfb :57 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & pids+=($!)
-  export DISPLAY=:57
+  n=57; while [ -e /tmp/.X$n-lock ]; do n=$((n + 1)); done
+  Xvfb :$n -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & pids+=($!)
+  export DISPLAY=:$n
   sleep 1
 fi
 export HOME=$tmp WINSTUB_SUBST=$tmp/subst LD_PRELOAD=$WINSTUB_PRELOAD
