@@ -303,7 +303,7 @@ public sealed class DriveServer : IDisposable
         using var data = new MemoryStream();
         try
         {
-            if (up.Parts == 0) data.Write(Blob(id + "-1"), 0, Blob(id + "-1").Length);
+            if (up.Parts == 0) { var whole = Blob(id + "-1"); data.Write(whole, 0, whole.Length); }
             else
             {
                 var parts = json["parts"]?.AsArray() ?? new JsonArray();
