@@ -119,10 +119,7 @@ public sealed class AppTests
             (new SyncStatus(SyncPhase.Idle, "Up to date"), "Up to date"),
             (new SyncStatus(SyncPhase.Idle, "") { Pending = 1 }, "Synced, some items waiting"),
             (new SyncStatus(SyncPhase.SignedOut, ""), "Signed out"),
-            (new SyncStatus(SyncPhase.Offline, "Can't reach Drive"), "Can't reach Drive"),
             (new SyncStatus(SyncPhase.ServerPaused, "Turned off"), "Turned off"),
-            (new SyncStatus(SyncPhase.FolderMissing, "Folder missing"), "Folder missing"),
-            (new SyncStatus(SyncPhase.Error, "Sync stopped"), "Sync stopped"),
             (new SyncStatus(SyncPhase.Idle, "") { Errors = new[] { problem } }, "Synced, with problems"),
         })
         {

@@ -45,7 +45,7 @@ public sealed class Drive : IDisposable
     public void Dispose() => Server.Dispose();
 }
 
-/// <summary>A PC with its own folder, state and recycle bin, syncing through the first commit's classes.</summary>
+/// <summary>A PC with its own folder, state and recycle bin, syncing through SyncEngine.</summary>
 public sealed class Pc
 {
     public readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pc-" + Guid.NewGuid().ToString("N"))).FullName;

@@ -228,10 +228,15 @@ public sealed class SyncTests : IDisposable
     [Fact]
     public async Task Desktop_access_turned_off_gives_ServerPaused()
     {
-        await _drive.Post("/stub/desktop?user=ann&off=1");
+        _pc1.Write("eicar.com", @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
         using var service = Service();
+        Wait.Until(() => service.Status.Phase == SyncPhase.Idle && service.Status.ErrorCount == 1);
+        await _drive.Post("/stub/desktop?user=ann&off=1");
+        service.SyncNow();
         Wait.Until(() => service.Status.Phase == SyncPhase.ServerPaused);
         Assert.Equal("Your company has turned off the SolneNix app.", service.Status.Message);
+        Assert.Equal("eicar.com", Assert.Single(service.Status.Errors).Path);
+        Assert.Single(_pc1.Engine.Errors);
     }
 
     [Fact]
@@ -248,11 +253,12 @@ public sealed class SyncTests : IDisposable
     {
         using var service = Service();
         Wait.Until(() => service.Status.Phase == SyncPhase.Idle && service.Status.LastSyncUtc != null);
+        var last = service.Status.LastSyncUtc;
         service.Pause();
         _pc1.Write("p.txt", "p");
         service.SyncNow();
         Thread.Sleep(500);
-        Assert.Equal(SyncPhase.Paused, service.Status.Phase);
+        Assert.Equal((SyncPhase.Paused, last), (service.Status.Phase, service.Status.LastSyncUtc));
         Assert.Empty(Task.Run(() => Drive.ListAsync(_api)).Result);
 
         service.Resume();

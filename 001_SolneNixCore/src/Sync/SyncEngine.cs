@@ -48,7 +48,7 @@ public sealed class SyncEngine
 
     /// <summary>
     /// One pass. A failure of one item is listed in Errors and the pass goes on; a Global
-    /// ApiException ends the pass and is thrown.
+    /// ApiException ends the pass and is thrown, and Errors stay as they were before it.
     /// </summary>
     public async Task<SyncPhase> SyncAsync(CancellationToken ct)
     {
@@ -57,8 +57,12 @@ public sealed class SyncEngine
         _old = _errors;
         _errors = new(Names);
         _tried.Clear();
-        await PullAsync(ct);
-        await PushAsync(ct);
+        try
+        {
+            await PullAsync(ct);
+            await PushAsync(ct);
+        }
+        catch (ApiException e) when (e.Global) { _errors = _old; throw; }
         // A notice stays until its item is synced again or is gone.
         foreach (var p in _old)
             if (p.Value.Error.IsNotice && !_errors.ContainsKey(p.Key) && !_tried.Contains(p.Key) && Exists(Full(p.Key)))

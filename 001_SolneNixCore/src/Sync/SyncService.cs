@@ -23,6 +23,8 @@ public sealed class SyncService : IDisposable
     private Task _task = Task.CompletedTask;
     private DateTime _next;
     private DateTime? _localDue;
+    /// <summary>The Idle status of the last finished pass: the other statuses keep its time, problems and waiting items.</summary>
+    private volatile SyncStatus _done;
     private volatile bool _now;
     private volatile bool _paused;
     private bool _checked;
@@ -33,7 +35,7 @@ public sealed class SyncService : IDisposable
         _engine = engine;
         _log = log;
         _clock = engine.Options.Clock;
-        Status = new SyncStatus(SyncPhase.Idle, "");
+        Status = _done = new SyncStatus(SyncPhase.Idle, "");
     }
 
     public event Action<SyncStatus>? StatusChanged;
@@ -61,7 +63,7 @@ public sealed class SyncService : IDisposable
     public void Pause()
     {
         _paused = true;
-        Set(new SyncStatus(SyncPhase.Paused, "Paused"));
+        Set(Keep(SyncPhase.Paused, "Paused"));
     }
 
     public void Resume()
@@ -118,7 +120,7 @@ public sealed class SyncService : IDisposable
     /// <summary>One pass, and the status it leaves; false once this PC is signed out.</summary>
     private async Task<bool> PassAsync(CancellationToken ct)
     {
-        Set(new SyncStatus(SyncPhase.Syncing, "Syncing"));
+        Set(Keep(SyncPhase.Syncing, "Syncing"));
         try
         {
             if (!_checked)
@@ -130,11 +132,13 @@ public sealed class SyncService : IDisposable
             var phase = await _engine.SyncAsync(ct);
             _failures = 0;
             _next = _clock.UtcNow + Every;
+            if (phase == SyncPhase.Idle)
+                _done = new SyncStatus(SyncPhase.Idle, "Up to date")
+                    { Errors = _engine.Errors, Pending = _engine.Pending, LastSyncUtc = _clock.UtcNow, NextTryUtc = _next };
             Set(phase == SyncPhase.FolderMissing
-                ? new SyncStatus(phase, "The SolneNix folder is missing. Put it back and syncing goes on.")
-                : _paused ? new SyncStatus(SyncPhase.Paused, "Paused")
-                : new SyncStatus(SyncPhase.Idle, "Up to date")
-                    { Errors = _engine.Errors, Pending = _engine.Pending, LastSyncUtc = _clock.UtcNow });
+                ? Keep(phase, "The SolneNix folder is missing. Put it back and syncing goes on.", _next)
+                : _paused ? Keep(SyncPhase.Paused, "Paused")
+                : _done);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (ApiException e) when (e.NeedsSignIn) { return SignOut(); }
@@ -142,10 +146,10 @@ public sealed class SyncService : IDisposable
         {
             _log.Warn("server paused syncing: " + e.Message);
             _next = _clock.UtcNow + (e.RetryAfter ?? Every);
-            Set(new SyncStatus(SyncPhase.ServerPaused,
+            Set(Keep(SyncPhase.ServerPaused,
                 e.DesktopOff ? "Your company has turned off the SolneNix app."
                 : e.Status == 402 ? "Syncing is paused until the Drive's plan is paid."
-                : "Your company allows SolneNix only on its own network."));
+                : "Your company allows SolneNix only on its own network.", _next));
         }
         catch (ApiException e) when (e.Transient)
         {
@@ -153,13 +157,13 @@ public sealed class SyncService : IDisposable
             var wait = e.RetryAfter ?? TimeSpan.FromSeconds(Math.Min(MaxWait.TotalSeconds, 15 * Math.Pow(2, _failures++)));
             _next = _clock.UtcNow + wait;
             _log.Warn("offline: " + e.Message);
-            Set(new SyncStatus(SyncPhase.Offline, "Can't reach Drive") { NextTryUtc = _next });
+            Set(Keep(SyncPhase.Offline, "Can't reach Drive", _next));
         }
         catch (Exception e)
         {
             _log.Error("sync pass", e);
             _next = _clock.UtcNow + Every;
-            Set(new SyncStatus(SyncPhase.Error, "Sync stopped by an error: " + e.Message));
+            Set(Keep(SyncPhase.Error, "Sync stopped by an error: " + e.Message, _next));
         }
         return true;
     }
@@ -170,6 +174,10 @@ public sealed class SyncService : IDisposable
         SignedOut?.Invoke();
         return false;
     }
+
+    /// <summary>A status that keeps the last finished pass's time, problems and waiting items, and when the next pass runs.</summary>
+    private SyncStatus Keep(SyncPhase phase, string message, DateTime? next = null) =>
+        new(phase, message) { LastSyncUtc = _done.LastSyncUtc, Errors = _done.Errors, Pending = _done.Pending, NextTryUtc = next };
 
     private void Set(SyncStatus s)
     {
