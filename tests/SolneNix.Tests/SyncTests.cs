@@ -7,6 +7,8 @@ namespace SolneNix.Tests;
 
 public sealed class SyncTests : IDisposable
 {
+    /// <summary>The antivirus test file, which the Drive refuses as a virus.</summary>
+    private const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
     private readonly Drive _drive = new();
     private readonly DriveApiClient _api;
     private readonly Pc _pc1, _pc2;
@@ -152,7 +154,7 @@ public sealed class SyncTests : IDisposable
     [Fact]
     public async Task A_virus_is_listed_and_not_tried_again_until_the_file_changes()
     {
-        _pc1.Write("eicar.com", @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+        _pc1.Write("eicar.com", Eicar);
         await _pc1.SyncAsync();
         Assert.Contains("virus", Assert.Single(_pc1.Engine.Errors).Message);
         Assert.Equal(0, _pc1.Engine.Pending);
@@ -228,7 +230,7 @@ public sealed class SyncTests : IDisposable
     [Fact]
     public async Task Desktop_access_turned_off_gives_ServerPaused()
     {
-        _pc1.Write("eicar.com", @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+        _pc1.Write("eicar.com", Eicar);
         using var service = Service();
         Wait.Until(() => service.Status.Phase == SyncPhase.Idle && service.Status.ErrorCount == 1);
         await _drive.Post("/stub/desktop?user=ann&off=1");
