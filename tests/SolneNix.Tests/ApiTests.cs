@@ -8,14 +8,14 @@ namespace SolneNix.Tests;
 
 public sealed class ApiTests
 {
-    /// <summary>Answers each request with the next reply, and keeps what was sent and waited.</summary>
-    private sealed class Replies(params HttpResponseMessage[] replies) : HttpMessageHandler
+    /// <summary>Answers each request with the next reply (null times out), and keeps what was sent and waited.</summary>
+    private sealed class Replies(params HttpResponseMessage?[] replies) : HttpMessageHandler
     {
         public int Sent;
         public readonly List<TimeSpan> Waits = new();
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(replies[Sent++]);
+            replies[Sent++] is { } reply ? Task.FromResult(reply) : throw new TaskCanceledException();
 
         public DriveApiClient Client(string? token = "dod_x")
         {
@@ -54,6 +54,10 @@ public sealed class ApiTests
         replies = new Replies(Reply(502, "oops"));
         e = await Assert.ThrowsAsync<ApiException>(() => replies.Client().UploadCompleteAsync("u1", null!, default));
         Assert.Equal(("http_502", 1), (e.Code, replies.Sent));
+
+        replies = new Replies(null, Reply(200, "{}"));
+        e = await Assert.ThrowsAsync<ApiException>(() => replies.Client().UploadCompleteAsync("u1", null!, default));
+        Assert.Equal(("timeout", 1), (e.Code, replies.Sent));
 
         replies = new Replies();
         e = await Assert.ThrowsAsync<ApiException>(() => replies.Client(token: null).MeAsync(default));

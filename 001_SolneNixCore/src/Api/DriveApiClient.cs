@@ -295,7 +295,7 @@ public sealed class DriveApiClient : IDriveApi
             }
             catch (TaskCanceledException e) when (!ct.IsCancellationRequested)
             {
-                if (attempt >= attempts) throw new ApiException(0, "timeout", null, e);
+                if (!retry || attempt >= attempts) throw new ApiException(0, "timeout", null, e);
             }
             await Delay(TimeSpan.FromSeconds(2 * attempt), ct);
             attempt++;
