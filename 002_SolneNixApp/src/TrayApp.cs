@@ -32,6 +32,7 @@ internal sealed class TrayApp : ApplicationContext
     private SyncStatus? _lastStatus;
     private int _lastErrorCount;
     private DateTime _lastBalloon;
+    private Task _stopping = Task.CompletedTask;
     private RegisteredWaitHandle? _showWait;
     private RegisteredWaitHandle? _quitWait;
     private EventWaitHandle? _showEvent;
@@ -219,8 +220,9 @@ internal sealed class TrayApp : ApplicationContext
     private void OnSignedOut()
     {
         _log.Warn("the server ended the sign-in");
-        // Not awaited, so the sign-in box below can open while the sync stops.
-        _ = StopSyncAsync();
+        // Not awaited, so the sign-in box below can open while the sync stops; SignInAsync waits
+        // for it before the sync starts again.
+        _stopping = StopSyncAsync();
         TokenStore.Delete();
         UpdateMenu();
         SetTip("SolneNix - Signed out");
@@ -273,6 +275,8 @@ internal sealed class TrayApp : ApplicationContext
         // The user name is trimmed and lower-cased so the same person signing in with different
         // case or spaces is not taken for someone else.
         var user = (res.User ?? "").Trim().ToLowerInvariant();
+        // A sync that the server's sign-out is still stopping ends before the folder is touched.
+        await _stopping;
 
         var store = new StateStore(AppInfo.StateFile);
         // The state file's user is preferred, with settings as the fallback when the state file
@@ -282,7 +286,11 @@ internal sealed class TrayApp : ApplicationContext
         {
             // A different person. Their folder is their own and is theirs to keep - it is
             // moved to the side, not deleted, and this person gets a new one.
-            await Task.Run(() => MoveAsideForNewUser(prev!, store));
+            if (!await Task.Run(() => MoveAsideForNewUser(prev!, store)))
+            {
+                Balloon("Not signed in", "The previous person's SolneNix folder couldn't be moved aside. Close the files open in it, then sign in again.", ToolTipIcon.Warning);
+                return;
+            }
         }
 
         // The token is saved only after any old folder has been moved, so the new sync never
@@ -309,9 +317,9 @@ internal sealed class TrayApp : ApplicationContext
     /// <summary>
     /// Another person signed in on this PC. Their folder is not deleted. It is
     /// renamed with their name at the end and kept beside it, and this
-    /// person gets an empty folder of their own on the same drive.
+    /// person gets an empty folder of their own on the same drive. False when that failed.
     /// </summary>
-    private void MoveAsideForNewUser(string prevUser, StateStore store)
+    private bool MoveAsideForNewUser(string prevUser, StateStore store)
     {
         try
         {
@@ -338,8 +346,9 @@ internal sealed class TrayApp : ApplicationContext
             Directory.CreateDirectory(AppInfo.SyncRoot);
             _letter = DriveLetter.Ensure(AppInfo.SyncRoot, _settings.DriveLetter, _log);
             FolderLook.Apply(AppInfo.SyncRoot);
+            return true;
         }
-        catch (Exception e) { _log.Error("moving the previous folder aside", e); }
+        catch (Exception e) { _log.Error("moving the previous folder aside", e); return false; }
     }
 
     private void UpdateMenu()

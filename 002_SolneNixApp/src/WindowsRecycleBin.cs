@@ -42,7 +42,7 @@ internal sealed class WindowsRecycleBin : IRecycleBin
             var r = Native.SHFileOperation(ref op);
             // Gone. A file in use fails the item; any other refusal goes to the app's own folder.
             if (r == 0 && !op.fAnyOperationsAborted && !File.Exists(fullPath) && !Directory.Exists(fullPath)) return;
-            if (r == 0x20 || r == 0x20) throw new IOException("in use");
+            if (r == 0x20 || r == 0x21) throw new IOException("in use");
             _log.Warn($"recycle bin refused ({r:X}), using the Removed files folder");
             // The shell may have removed the item even while reporting a problem; then there is
             // nothing left to move.

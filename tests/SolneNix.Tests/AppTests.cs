@@ -77,6 +77,8 @@ public sealed class AppTests
     [Fact]
     public void When_the_server_ends_the_sign_in_another_person_can_sign_in_and_the_old_folder_is_moved_aside()
     {
+        var lines = new List<string>();
+        var log = new Pc.ListLog(lines);
         using var drive = new Drive();
         Environment.SetEnvironmentVariable("SOLNENIX_SERVER", drive.Server.Url);
         var token = drive.SignInAsync("ann").Result;
@@ -85,21 +87,30 @@ public sealed class AppTests
         new Settings { User = "ann" }.Save();
         Directory.CreateDirectory(AppInfo.SyncRoot);
         File.WriteAllText(Path.Combine(AppInfo.SyncRoot, "ann.txt"), "ann's");
-        // The browser: allows the code of the sign-in box. A timer on the UI thread ticks in the box's own modal loop too.
+        // A file where the old folder would go: the first move fails.
+        File.WriteAllText(Home + "/SolneNix (old - ann)", "");
+        // The browser: allows each code of the sign-in box. A timer on the UI thread ticks in the box's own modal loop too.
         using var browser = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
-        Task? allowed = null;
+        var allowed = new List<string>();
         browser.Tick += (_, _) =>
         {
-            if (Application.OpenForms.OfType<SignInForm>().Select(Code).FirstOrDefault(c => c != null) is not { } code) return;
-            browser.Stop();
-            allowed = drive.Decide(code, " Bob ");
+            if (Application.OpenForms.OfType<SignInForm>().Select(Code).FirstOrDefault(c => c != null && !allowed.Contains(c)) is not { } code) return;
+            allowed.Add(code);
+            drive.Decide(code, " Bob ");
         };
-        using var tray = new TrayApp(_log, autostart: false, justInstalled: false);
+        var first = new TrayApp(log, autostart: false, justInstalled: false);
         Wait.Until(() => Task.Run(() => Drive.ListAsync(ann)).Result.Any(i => i.Name == "ann.txt"));
         Task.Run(() => ann.SignOutAsync(default)).Wait();
         File.WriteAllText(Path.Combine(AppInfo.SyncRoot, "later.txt"), "x");
 
-        Wait.Until(() => allowed != null && TokenStore.Token != null && Settings.Load().User == "bob", 40);
+        // The move failed: Bob is not signed in and nothing syncs his Drive with Ann's files.
+        Wait.Until(() => { lock (lines) return lines.Contains("moving the previous folder aside"); }, 40);
+        Assert.Null(TokenStore.Load());
+        first.Dispose();
+        // Started again once the file is gone, SolneNix asks for the sign-in again and now moves the folder.
+        File.Delete(Home + "/SolneNix (old - ann)");
+        using var tray = new TrayApp(log, autostart: false, justInstalled: false);
+        Wait.Until(() => allowed.Count == 2 && TokenStore.Token != null && Settings.Load().User == "bob", 40);
         Assert.Equal("ann's", File.ReadAllText(Home + "/SolneNix (old - ann)/ann.txt"));
         Assert.False(File.Exists(Path.Combine(AppInfo.SyncRoot, "ann.txt")));
         Assert.Equal("bob", new StateStore(AppInfo.StateFile).Load().User);

@@ -73,7 +73,7 @@ public sealed class Pc
 
     public Task<SyncPhase> SyncAsync() => Engine.SyncAsync(default);
 
-    private sealed class ListLog(List<string> lines) : ILog
+    internal sealed class ListLog(List<string> lines) : ILog
     {
         public void Info(string msg) { lock (lines) lines.Add(msg); }
         public void Warn(string msg) { lock (lines) lines.Add(msg); }
