@@ -129,7 +129,7 @@ internal static class DriveLetter
             p.WaitForExit(15000);
             return p.HasExited && p.ExitCode == 0;
         }
-        finally { p?.Dispose(); }
+        finally { p.Dispose(); }
     }
 
     private static void SetLabel(string letter)

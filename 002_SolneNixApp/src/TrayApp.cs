@@ -311,7 +311,6 @@ internal sealed class TrayApp : ApplicationContext
         Balloon("SolneNix is syncing", _letter != null
             ? "Your Drive is at " + _letter + ": in File Explorer."
             : "Your Drive is in the SolneNix folder.", ToolTipIcon.Info);
-        await Task.CompletedTask;
     }
 
     /// <summary>

@@ -225,7 +225,7 @@ public sealed class DriveApiClient : IDriveApi
         {
             try
             {
-                using var req = new HttpRequestMessage(method, auth ? _base + path : _base + path);
+                using var req = new HttpRequestMessage(method, _base + path);
                 if (auth)
                 {
                     var tok = _token();
