@@ -13,6 +13,6 @@ server=$!
 trap 'kill $server 2>/dev/null' EXIT
 export SOLNENIX_SERVER=http://127.0.0.1:$port
 echo "Allow the sign-in code at http://127.0.0.1:$port/app/desktop"
-LD_PRELOAD=$WINSTUB_PRELOAD mono "$top/002_SolneNixApp/bin/Debug/net48/SolneNix.exe" "$@"
+LD_PRELOAD=$WINSTUB_PRELOAD mono "$top/SolneNix.App/bin/Debug/net48/SolneNix.exe" "$@"
 # The first start hands over to the installed copy and returns: the stand-in stays while it runs.
 while pgrep -f "Programs/SolneNix/SolneNix.exe" >/dev/null; do sleep 2; done
